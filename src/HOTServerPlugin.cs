@@ -24,7 +24,7 @@ public class HOTServerPlugin : BaseUnityPlugin
 
     ConfigEntry<bool> _enabled, _public, _voice, _request, _rebootEnabled;
     ConfigEntry<string> _lobbyName, _tags, _rebootTime;
-    ConfigEntry<int> _maxPlayers, _port, _maxFps;
+    ConfigEntry<int> _maxPlayers, _port, _targetFps;
 
     bool _inMenu, _quitting, _active;
     float _nextAttempt = -1, _lastAttempt;
@@ -52,7 +52,7 @@ public class HOTServerPlugin : BaseUnityPlugin
 
         _rebootEnabled = Config.Bind("General", "RebootEnabled", false, "Schedule server reboots at a specific time");
         _rebootTime = Config.Bind("General", "RebootTime", "00:00", "Format: HH:MM (24h)");
-        _maxFps = Config.Bind("General", "TargetFps", 30, "Target tick/frame rate for the server");
+        _targetFps = Config.Bind("General", "TargetFps", 30, "Target tick/frame rate for the server");
 
         _lobbyName = Config.Bind("Lobby", "Name", "My HOTServer", "Lobby name.");
         _maxPlayers = Config.Bind("Lobby", "MaxPlayers", 16, "Max players (>16 needs other third party mods that increase player limit).");
@@ -90,7 +90,7 @@ public class HOTServerPlugin : BaseUnityPlugin
     void ApplyPerf()
     {
         QualitySettings.vSyncCount = 0;
-        Application.targetFrameRate = Math.Max(1, _maxFps.Value);
+        Application.targetFrameRate = Math.Max(1, _targetFps.Value);
         AudioListener.volume = 0;
         if (Application.isBatchMode)
             foreach (var cam in Camera.allCameras) cam.enabled = false;
